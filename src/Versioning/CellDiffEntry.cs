@@ -1,0 +1,16 @@
+namespace LadderEditor.Core.Versioning;
+
+/// <summary>
+/// CellDiffEntry: 版差分の共通表現。
+/// </summary>
+public sealed record CellDiffEntry(
+    CellFileKind FileKind,
+    DiffChangeKind Change,
+    string? Key,
+    string? Before,
+    string? After,
+    string? Part = null,
+    int? RungNo = null,
+    string? Section = null,
+    int? Slot = null,
+    string? Addr = null);
