@@ -25,12 +25,6 @@ public sealed record ListingEntry(
     string RungLabel);      // CIO label of the rung, e.g. "U022" or "S003"
 
 /// <summary>
-/// One program line of the written .cio file, with the file line it lands on
-/// and the rung and instruction it came from.
-/// </summary>
-public sealed record ListingLine(int FileLine, Rung Rung, int InstructionIndex, string Text);
-
-/// <summary>
 /// Builds the numbered listing of a .cio file and the diff against the last saved rungs; file line
 /// numbers here must follow the same layout CioWriter produces.
 /// </summary>

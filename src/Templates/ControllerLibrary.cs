@@ -4,6 +4,7 @@ using System.IO;
 using LadderEditor.Core.Config;
 using LadderEditor.Core.Documents;
 using LadderEditor.Core.Models;
+using LadderEditor.Core.Parsing;
 using Microsoft.Data.Sqlite;
 
 namespace LadderEditor.Core.Templates;
@@ -245,7 +246,7 @@ public sealed class ControllerLibrary : IDisposable
 			?? throw new FileNotFoundException(
 				$"Template '{application}' ({locale}) was not found in {Profile.DisplayName}.");
 
-		return LadderDocument.Parse(document);
+		return CioParser.Parse(document);
 	}
 
 	// ---------------------------------------------------------------------
@@ -255,7 +256,7 @@ public sealed class ControllerLibrary : IDisposable
 	{
 		// Names go to io_names instead of into the document, so the stored text stays free of them
 		// and they are queried separately.
-		string document = LadderDocument.Write(program, includeNames: false);
+		string document = CioWriter.Write(program);
 
 		using (var upsert = CreateCommand())
 		{

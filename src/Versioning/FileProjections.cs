@@ -1,6 +1,5 @@
 using LadderEditor.Core.Models;
 using LadderEditor.Core.Parsing;
-using LadderEditor.Core.Ladder;
 
 namespace LadderEditor.Core.Versioning;
 
