@@ -87,7 +87,7 @@ public static class IoNameMirror
     private static int CopyJobNumbers(NameTable names)
     {
         // A relay whose name or comment is a job number passes its label on to the GP
-        // relay of that number: 9+n for inputs, 10009+n for outputs.
+        // relay of that number: GP input point n for IN, GP output point n for OT.
         var fixedNames = 0;
         // The relay entries are snapshotted because CopyOne adds entries to the table during the
         // loop.
@@ -100,8 +100,8 @@ public static class IoNameMirror
             {
                 continue;
             }
-            // Worked example: IN1 maps to relay 10 and OT1 to relay 10010, the GP point 1 relays.
-            var peer = kind == "IN" ? 9 + index : 10009 + index;
+            // Worked example: IN1 maps to relay 10, OT1 to relay 10010 and IN047 to relay 66.
+            var peer = IoClass.PointToRelay(kind == "IN" ? 0 : 1, index);
             fixedNames += CopyOne(names, relay, peer);
         }
         return fixedNames;
