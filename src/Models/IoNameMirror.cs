@@ -11,7 +11,7 @@ public static class IoNameMirror
 {
     /// <summary>Matches the job-number forms <c>IN047</c>/<c>OT001</c>, bare or in parentheses.</summary>
     private static readonly Regex InOt = new(
-        @"^(IN|OT)0*(\d{1,4})$|\((IN|OT)0*(\d{1,4})\)$",
+        @"^(IN|OT)0*([0-9]{1,4})$|\((IN|OT)0*([0-9]{1,4})\)$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     /// <summary>

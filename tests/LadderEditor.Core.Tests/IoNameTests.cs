@@ -189,6 +189,7 @@ public class IoNameTests
         names.SetRelay(31, "", "comment only");
         names.SetRelay(70010, "WORK OK", "WORK OK (IN047)");
         names.SetRelay(70011, "OT001", "");
+        names.SetRelay(70012, "IN０４７", "");
 
         Assert.Equal(5, IoNameMirror.Apply(program));
         Assert.Equal(("PART A", "PART B", "BLOCK"), (names.RelayDisplay(10020), names.RelayDisplay(21), names.RelayDisplay(10030)));
