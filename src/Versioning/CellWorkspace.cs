@@ -30,7 +30,11 @@ public sealed class CellWorkspace : IDisposable
         // Runs before the store is opened so a database still in the legacy root is moved first
         // and then opened from Documents, instead of an empty database being created there.
         MigrateDefaultStoreToDocuments();
-        return new CellWorkspace(CellPaths.DefaultRoot);
+        // A migration that failed leaves the legacy database as the only store. It is opened where
+        // it is, so no empty Documents database blocks the migration on the next start.
+        bool legacyOnly = File.Exists(CellPaths.DatabasePath(CellPaths.LegacyRoot))
+                          && !File.Exists(CellPaths.DatabasePath(CellPaths.DefaultRoot));
+        return new CellWorkspace(legacyOnly ? CellPaths.LegacyRoot : CellPaths.DefaultRoot);
     }
 
     /// <summary>Move the default store from the legacy root to Documents when only the legacy one exists.</summary>
@@ -65,8 +69,9 @@ public sealed class CellWorkspace : IDisposable
             Directory.CreateDirectory(documents);
             // SQLite keeps uncommitted pages in the -wal and -shm sidecars, so they must travel
             // with the database. They go first and the main file goes last. If a move fails
-            // partway, the Documents database does not exist yet, and the check above lets the
-            // migration run again on the next start.
+            // partway, the Documents database does not exist yet: sidecars already moved go back,
+            // OpenDefault opens the legacy store, and the check above lets the migration run again
+            // on the next start.
             foreach (string suffix in new[] { "-wal", "-shm" })
             {
                 string src = legacyDb + suffix;
@@ -85,6 +90,9 @@ public sealed class CellWorkspace : IDisposable
         }
         catch
         {
+            foreach (string suffix in new[] { "-wal", "-shm" })
+                if (File.Exists(legacyDb) && File.Exists(documentsDb + suffix) && !File.Exists(legacyDb + suffix))
+                    try { File.Move(documentsDb + suffix, legacyDb + suffix); } catch { }
         }
     }
 
@@ -531,14 +539,17 @@ public sealed class CellWorkspace : IDisposable
     public SnapshotWriteResult RestoreFile(int cellId, int snapshotId, CellFileKind kind, bool systemUnlocked)
     {
         CellRecord cell = RequireCell(cellId);
-        RequireSnapshot(cellId, snapshotId);
+        SnapshotRecord source = RequireSnapshot(cellId, snapshotId);
         SnapshotFileRecord record = _store.ListSnapshotFiles(snapshotId).FirstOrDefault(f => f.Kind == kind)
                                     ?? throw new InvalidOperationException("That snapshot does not contain " + kind + ".");
 
         // Working content is snapshotted before it is overwritten, so the pre-restore state can
         // always be restored. If identical content already exists, that snapshot is labelled
-        // instead of a new one being added.
-        SnapshotWriteResult pre = SnapshotWorking(cellId, "pre_restore",
+        // instead of a new one being added. An empty working folder has nothing to keep; the
+        // result then names the snapshot restored from.
+        SnapshotWriteResult pre = ReadWorkingFiles(cellId).Count == 0
+            ? new SnapshotWriteResult(source, _store.ListSnapshotFiles(snapshotId))
+            : SnapshotWorking(cellId, "pre_restore",
             "Before restore " + DisplayRestoreKind(kind) + " from snapshot " + snapshotId,
             "restore://" + snapshotId + "/" + CellFileKinds.Token(kind), cell.LastSaveId, receivedOnly: false);
 

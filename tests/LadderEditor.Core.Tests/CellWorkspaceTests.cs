@@ -198,6 +198,11 @@ public sealed class CellWorkspaceTests : IDisposable
         Assert.Equal(4, UserRungs().Length);
         Assert.Throws<InvalidOperationException>(() => _workspace.RestoreUserRung(cell.Id, first.Snapshot.Id, 9));
         Assert.Contains(_workspace.Timeline(cell.Id), s => s.Source == $"restore://{first.Snapshot.Id}/user-rung/5");
+
+        // An empty working folder has nothing to keep: the file comes back all the same.
+        foreach (var file in Directory.GetFiles(cell.WorkingDir)) File.Delete(file);
+        Assert.Equal(first.Snapshot.Id, _workspace.RestoreFile(cell.Id, first.Snapshot.Id, CellFileKind.Cio, false).Snapshot.Id);
+        Assert.True(File.Exists(cio));
     }
 
     [Fact]
@@ -255,6 +260,13 @@ public sealed class CellWorkspaceTests : IDisposable
         using var machine = new TestFiles.Machine();
         using (var legacy = new CellWorkspace(CellPaths.LegacyRoot))
             legacy.CreateCell("legacy", ControllerFamily.Dx200);
+
+        // A move that fails leaves the legacy store in use; the next start moves it.
+        string blocked = CellPaths.DatabasePath(CellPaths.DefaultRoot);
+        Directory.CreateDirectory(blocked);
+        using (var opened = CellWorkspace.OpenDefault())
+            Assert.Equal((AppInfo.LocalDataRoot(), true), (opened.Root, opened.FindByCellKey("legacy") is not null));
+        Directory.Delete(blocked);
 
         using (var opened = CellWorkspace.OpenDefault())
         {
