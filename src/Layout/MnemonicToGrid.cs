@@ -211,7 +211,7 @@ public static class MnemonicToGrid
         {
             // A Stack enumerates from top to bottom, so branches pushed later appear above
             // branches pushed earlier.
-            result.Nodes.AddRange(branch.CloneShifted(0, result.Height).Nodes);
+            result.Nodes.AddRange(PadWidth(branch, width).CloneShifted(0, result.Height).Nodes);
             result.Height += branch.Height;
         }
 

@@ -25,9 +25,9 @@ public static class IoNameDatParser
 
     public static IoNameDatDocument ParseDocument(string text, string? sourceName = null, Encoding? encoding = null)
     {
-        // A source name starting with "EX" picks the extended header; a header line in the text
-        // still overrides this.
-        var doc = new IoNameDatDocument { SourceEncoding = encoding, Header = sourceName != null && sourceName.StartsWith("EX", StringComparison.OrdinalIgnoreCase) ? "/EXIONAME" : "/IONAME" };
+        // A source name starting with "EX" or "IOEX" (ioex_name.dat) picks the extended header; a
+        // header line in the text still overrides this.
+        var doc = new IoNameDatDocument { SourceEncoding = encoding, Header = sourceName != null && (sourceName.StartsWith("EX", StringComparison.OrdinalIgnoreCase) || sourceName.StartsWith("IOEX", StringComparison.OrdinalIgnoreCase)) ? "/EXIONAME" : "/IONAME" };
         IoNameDatSection? section = null;
 
         foreach (var raw in text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n'))

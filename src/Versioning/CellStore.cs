@@ -23,17 +23,26 @@ public sealed class CellStore : IDisposable
         };
         _connection = new SqliteConnection(builder.ToString());
         _connection.Open();
-        using (var pragmas = _connection.CreateCommand())
+        try
         {
-            // Foreign key checks are off by default for each SQLite connection, so they must be
-            // enabled here before any write relies on them. WAL lets readers continue while a
-            // write is in progress.
-            pragmas.CommandText = "PRAGMA foreign_keys = ON; PRAGMA journal_mode = WAL;";
-            pragmas.ExecuteNonQuery();
+            using (var pragmas = _connection.CreateCommand())
+            {
+                // Foreign key checks are off by default for each SQLite connection, so they must be
+                // enabled here before any write relies on them. WAL lets readers continue while a
+                // write is in progress.
+                pragmas.CommandText = "PRAGMA foreign_keys = ON; PRAGMA journal_mode = WAL;";
+                pragmas.ExecuteNonQuery();
+            }
+            // Schema creation and column upgrades run on every open. Each step is written to be a
+            // no-op when it has already been applied.
+            Initialize();
         }
-        // Schema creation and column upgrades run on every open. Each step is written to be a
-        // no-op when it has already been applied.
-        Initialize();
+        catch
+        {
+            // The file handle is released when the pragmas or schema fail.
+            _connection.Dispose();
+            throw;
+        }
     }
 
     public SqliteConnection Connection => _connection;

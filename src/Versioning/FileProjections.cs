@@ -76,9 +76,8 @@ public static class FileProjections
         if (string.IsNullOrWhiteSpace(program.Names.Type))
             program.Names.Type = FirstNonEmpty(program.Cioap, program.Name, "APPLICATION");
         var text = NamWriter.Write(program.Names);
-        // Unlike the other two files, the label file keeps its source encoding unchanged, with no
-        // check against the text.
-        return new(CellFileKind.Nam, LadderProjectFileNames.Nam(program), TextEncoding.GetBytes(text, program.Names.SourceEncoding));
+        // As for the other two files, the source encoding is kept when it can hold the text.
+        return new(CellFileKind.Nam, LadderProjectFileNames.Nam(program), TextEncoding.GetBytes(text, TextEncoding.ForSaving(program.Names.SourceEncoding, text)));
     }
 
     public static WorkingFileBytes EmitIoname(CioProgram program, IoNameDatDocument? dat)
