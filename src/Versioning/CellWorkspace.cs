@@ -547,11 +547,12 @@ public sealed class CellWorkspace : IDisposable
         // always be restored. If identical content already exists, that snapshot is labelled
         // instead of a new one being added. An empty working folder has nothing to keep; the
         // result then names the snapshot restored from.
-        SnapshotWriteResult pre = ReadWorkingFiles(cellId).Count == 0
+        IReadOnlyList<WorkingFileBytes> working = ReadWorkingFiles(cellId);
+        SnapshotWriteResult pre = working.Count == 0
             ? new SnapshotWriteResult(source, _store.ListSnapshotFiles(snapshotId))
             : SnapshotWorking(cellId, "pre_restore",
             "Before restore " + DisplayRestoreKind(kind) + " from snapshot " + snapshotId,
-            "restore://" + snapshotId + "/" + CellFileKinds.Token(kind), cell.LastSaveId, receivedOnly: false);
+            "restore://" + snapshotId + "/" + CellFileKinds.Token(kind), cell.LastSaveId, receivedOnly: true, working);
 
         byte[] bytes = ReadBlob(record.Sha256);
         // The file is written under the snapshot's filename. A working file of the same kind with
@@ -602,8 +603,8 @@ public sealed class CellWorkspace : IDisposable
     public SnapshotWriteResult SnapshotWorking(int cellId, string trigger, string? note, string source,
         int? parentId, bool receivedOnly, IReadOnlyList<WorkingFileBytes>? received = null)
     {
-        // Pulls snapshot exactly the received bytes. Every other trigger reads the whole working
-        // folder.
+        // Pulls snapshot exactly the received bytes, and so does a restore, which has read the
+        // working folder already. Every other trigger reads the whole working folder.
         IReadOnlyList<WorkingFileBytes> files = receivedOnly && received is not null
             ? received
             : ReadWorkingFiles(cellId);
