@@ -9,7 +9,7 @@ namespace LadderEditor.Core.Layout;
 public sealed class LadderPower
 {
     private readonly LadderGrid _grid;
-    private readonly Func<int, bool> _value;
+    private readonly Func<int, bool> _instructionOn;
     private readonly bool[,] _powered;
 
     public bool Output { get; private set; }
@@ -19,10 +19,10 @@ public sealed class LadderPower
     // instructionIndex → (count input powered, reset input powered)
     public Dictionary<int, (bool Count, bool Reset)> CounterInputs { get; } = [];
 
-    private LadderPower(LadderGrid grid, Func<int, bool> value)
+    private LadderPower(LadderGrid grid, Func<int, bool> instructionOn)
     {
         _grid = grid;
-        _value = value;
+        _instructionOn = instructionOn;
         // One column wider than the grid so that power leaving the last cell has a slot; IsHot
         // accepts x equal to Width for this reason.
         _powered = new bool[grid.Height, grid.Width + 1]; // last column is the right rail
@@ -81,7 +81,7 @@ public sealed class LadderPower
 
     private bool Conducts(LadderCell cell) => cell.Kind switch
     {
-        CellKind.Contact => _value(cell.InstructionIndex) ^ cell.Inverted,
+        CellKind.Contact => _instructionOn(cell.InstructionIndex) ^ cell.Inverted,
         CellKind.Coil or CellKind.Function => false,
         _ => cell.WireH
     };
@@ -115,7 +115,7 @@ public sealed class LadderPower
             // A function block that is not the rung terminator and whose value is on drives its
             // output cell directly, whether or not power reaches its input.
             if (cell.Kind == CellKind.Function && cell.Instruction is { } fn
-                && !Opcodes.IsRungTerminator(fn.Opcode) && _value(cell.InstructionIndex))
+                && !Opcodes.IsRungTerminator(fn.Opcode) && _instructionOn(cell.InstructionIndex))
             {
                 Power(row, col + 1);
             }

@@ -89,9 +89,9 @@ public sealed class IoNameDatDocument
     /// </summary>
     public string GetName(IoNameDatSection section, int point)
     {
-        var section_ = NamesOf(section);
+        var slots = NamesOf(section);
         var index = point - 1;
-        return index >= 0 && index < section_.Count ? section_[index] : "";
+        return index >= 0 && index < slots.Count ? slots[index] : "";
     }
 
     /// <summary>
@@ -105,13 +105,13 @@ public sealed class IoNameDatDocument
             return;
         }
 
-        var section_ = NamesOf(section);
-        while (section_.Count < point)
+        var slots = NamesOf(section);
+        while (slots.Count < point)
         {
-            section_.Add("");
+            slots.Add("");
         }
 
-        section_[point - 1] = SanitizeName(name);
+        slots[point - 1] = SanitizeName(name);
     }
 
     /// <summary>Pads a section with blank points up to <paramref name="count"/>.</summary>
@@ -466,11 +466,11 @@ public sealed class IoNameDatDocument
         SyncSection(ExOut, 3, names);
     }
 
-    private static void SyncSection(List<string> slots, int gpArea, NameTable names)
+    private static void SyncSection(List<string> slots, int area, NameTable names)
     {
         for (var index = 0; index < slots.Count; index++)
         {
-            var relay = IoClass.PointToRelay(gpArea, index + 1);
+            var relay = IoClass.PointToRelay(area, index + 1);
             if (relay < 0)
             {
                 slots[index] = "";
@@ -479,7 +479,7 @@ public sealed class IoNameDatDocument
             var display = names.RelayLabelForDat(relay);
             // Only GP points fall back to their mirror relay. This lets a name set on the external
             // relay fill the GP slot.
-            if (!HasName(display) && gpArea <= 1)
+            if (!HasName(display) && area <= 1)
             {
                 display = names.RelayLabelForDat(relay + UserExternalOffset);
             }
@@ -555,7 +555,7 @@ public sealed class IoNameDatDocument
     /// </summary>
     public static bool HasName(string? name) => !string.IsNullOrWhiteSpace(name);
 
-    private static void ApplySection(NameTable names, List<string> slots, int gpArea, bool mirror)
+    private static void ApplySection(NameTable names, List<string> slots, int area, bool mirror)
     {
         for (var index = 0; index < slots.Count; index++)
         {
@@ -566,7 +566,7 @@ public sealed class IoNameDatDocument
             {
                 continue;
             }
-            var relay = IoClass.PointToRelay(gpArea, index + 1);
+            var relay = IoClass.PointToRelay(area, index + 1);
             SetOrClear(names, relay, label);
             if (mirror)
             {
@@ -578,7 +578,7 @@ public sealed class IoNameDatDocument
     }
 
     /// <summary>Removes entries for points that had a name before the edit and lost it.</summary>
-    private static void ClearEmptied(NameTable names, List<string> previous, List<string> current, int gpArea, bool mirror)
+    private static void ClearEmptied(NameTable names, List<string> previous, List<string> current, int area, bool mirror)
     {
         // Iterating to the longer list means a point that exists only in the previous document is
         // treated as emptied.
@@ -591,7 +591,7 @@ public sealed class IoNameDatDocument
             {
                 continue;
             }
-            var relay = IoClass.PointToRelay(gpArea, index + 1);
+            var relay = IoClass.PointToRelay(area, index + 1);
             if (relay < 0)
             {
                 continue;
