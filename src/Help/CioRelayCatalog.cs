@@ -243,7 +243,7 @@ public sealed class CioRelayCatalog : IDisposable
         {
             Id = helpId,
             Title = title,
-            Category = "Application I/O",
+            Category = ApplicationCioHelp.Category,
             Summary = summary,
             Description = outline.Count > 0 ? [] : description,
             Sections = outline,

@@ -8,8 +8,8 @@ namespace LadderEditor.Core.Parsing;
 /// </summary>
 public static class IoNameDatParser
 {
-    /// <summary>Offset between on-screen names and raw memory addresses.</summary>
-    public const int UserExternalOffset = 20020;
+    /// <summary>Offset from a GP relay to its external-I/O mirror relay.</summary>
+    public const int UserExternalOffset = IoNameDatDocument.UserExternalOffset;
 
     public static NameTable ParseFile(string path) => ParseDocumentFile(path).ToNameTable(true);
     public static NameTable Parse(string text, string? sourceName = null, Encoding? encoding = null) =>
@@ -67,8 +67,8 @@ public static class IoNameDatParser
                 doc.NamesOf(section.Value).Add(tok.Trim());
         }
 
-        // With no name lines at all, NamesPerLine falls back to 4.
-        if (doc.NamesPerLine < 1) doc.NamesPerLine = 4;
+        // With no name lines at all, NamesPerLine falls back to the default.
+        if (doc.NamesPerLine < 1) doc.NamesPerLine = IoNameDatDocument.DefaultNamesPerLine;
         return doc;
     }
 }

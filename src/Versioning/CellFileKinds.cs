@@ -36,13 +36,13 @@ public static class CellFileKinds
         if (string.IsNullOrWhiteSpace(fileName)) return null;
         // Only the final path segment is compared, so directory names never affect the kind.
         var name = Path.GetFileName(fileName);
-        if (name.Equals("CIOPRG.LST", StringComparison.OrdinalIgnoreCase)
+        if (name.Equals(LadderProjectFileNames.Cio, StringComparison.OrdinalIgnoreCase)
             || Path.GetExtension(name).Equals(".LST", StringComparison.OrdinalIgnoreCase))
         {
             return CellFileKind.Cio;
         }
 
-        if (name.Equals("IONAME.DAT", StringComparison.OrdinalIgnoreCase))
+        if (name.Equals(LadderProjectFileNames.Ioname, StringComparison.OrdinalIgnoreCase))
             return CellFileKind.Ioname;
 
         // Both .NAM and .tl files serialize as a NAM payload.

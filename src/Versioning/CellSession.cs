@@ -1,4 +1,5 @@
 using System.IO;
+using LadderEditor.Core.Hses;
 using LadderEditor.Core.Models;
 
 namespace LadderEditor.Core.Versioning;
@@ -123,7 +124,7 @@ public sealed class CellSession : IDisposable
         host = "";
         // Port defaults to 10040 whenever no valid port suffix is present, including on a false
         // return.
-        port = 10040;
+        port = HsesFileProtocol.DefaultControlPort;
 
         if (string.IsNullOrWhiteSpace(value))
         {

@@ -81,8 +81,8 @@ public sealed class CellWorkspace : IDisposable
 
             File.Move(legacyDb, documentsDb);
 
-            string legacyCells = Path.Combine(legacy, "cells");
-            string documentsCells = Path.Combine(documents, "cells");
+            string legacyCells = Path.Combine(legacy, CellPaths.CellsFolderName);
+            string documentsCells = Path.Combine(documents, CellPaths.CellsFolderName);
             // Cell folders are moved only after the database has landed. An existing Documents
             // cells folder is left untouched.
             if (Directory.Exists(legacyCells) && !Directory.Exists(documentsCells))
@@ -966,5 +966,5 @@ public sealed class CellWorkspace : IDisposable
         return null;
     }
 
-    private static string CellsFolderPending() => Path.Combine("cells", "pending");
+    private static string CellsFolderPending() => Path.Combine(CellPaths.CellsFolderName, "pending");
 }
