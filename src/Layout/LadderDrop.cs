@@ -268,7 +268,7 @@ public static class LadderDrop
         // Only true contacts count here, unlike Apply, which also accepts GSTR as a contact.
         if (!rung.Instructions.Any(i => Opcodes.IsContact(i.Opcode)))
         {
-            return InsertFirst(rung, Contact(Opcode.Str, inverted).Opcode);
+            return InsertFirst(rung, inverted ? Opcode.StrNot : Opcode.Str);
         }
         int terminator = rung.Instructions.FindLastIndex(i => Opcodes.IsRungTerminator(i.Opcode));
         // An out-of-range target or a terminator means there is no place to anchor, so the contact

@@ -88,7 +88,6 @@ public sealed class LadderPower
 
     private void Run()
     {
-        var grid = _grid;
         var queue = new Queue<(int Row, int Col)>();
 
         void Power(int row, int col)
@@ -99,19 +98,19 @@ public sealed class LadderPower
             queue.Enqueue((row, col));
         }
 
-        for (var row = 0; row < grid.Height; row++)
+        for (var row = 0; row < _grid.Height; row++)
         {
-            var cell = grid[row, 0];
+            var cell = _grid[row, 0];
             // Seeds every row whose first cell can take power from the left rail; a row that
             // starts empty stays dead unless a bus joins it.
             if (cell.WireH || cell.Kind is CellKind.Contact or CellKind.Coil or CellKind.Function)
                 Power(row, 0);
         }
 
-        for (var row = 0; row < grid.Height; row++)
-        for (var col = 0; col < grid.Width; col++)
+        for (var row = 0; row < _grid.Height; row++)
+        for (var col = 0; col < _grid.Width; col++)
         {
-            var cell = grid[row, col];
+            var cell = _grid[row, col];
             // A function block that is not the rung terminator and whose value is on drives its
             // output cell directly, whether or not power reaches its input.
             if (cell.Kind == CellKind.Function && cell.Instruction is { } fn
@@ -127,10 +126,10 @@ public sealed class LadderPower
 
             // Power moves right only through conducting cells; the column at Width is the right
             // rail and is never entered.
-            if (col < grid.Width && Conducts(grid[row, col]))
+            if (col < _grid.Width && Conducts(_grid[row, col]))
                 Power(row, col + 1);
 
-            if (row + 1 < grid.Height && VerticalBetween(row + 1, col))
+            if (row + 1 < _grid.Height && VerticalBetween(row + 1, col))
                 Power(row + 1, col);
 
             if (row > 0 && VerticalBetween(row, col))
@@ -139,12 +138,12 @@ public sealed class LadderPower
 
         // This reads the left edge of the output cell at Width - 1, so it tells whether power
         // reaches the coil, not whether the coil conducts.
-        Output = _powered[0, grid.Width - 1];
+        Output = _powered[0, _grid.Width - 1];
 
-        for (var row = 0; row < grid.Height; row++)
-        for (var col = 0; col < grid.Width; col++)
+        for (var row = 0; row < _grid.Height; row++)
+        for (var col = 0; col < _grid.Width; col++)
         {
-            var cell = grid[row, col];
+            var cell = _grid[row, col];
             if (cell.Kind != CellKind.Function || cell.Instruction == null)
                 continue;
 
@@ -159,7 +158,7 @@ public sealed class LadderPower
                 // negative means no reset input, and an offset past the grid is treated as
                 // unpowered.
                 var reset = cell.FunctionSecondaryRow > 0
-                    && row + cell.FunctionSecondaryRow < grid.Height
+                    && row + cell.FunctionSecondaryRow < _grid.Height
                     && _powered[row + cell.FunctionSecondaryRow, col];
                 CounterInputs[cell.InstructionIndex] = (count, reset);
             }
@@ -168,13 +167,11 @@ public sealed class LadderPower
 
     private bool VerticalBetween(int row, int x)
     {
-        var grid = _grid;
-
         // Left bus + x: joins row-1's left bus to row's left bus.
-        if (x < grid.Width && x > 0)
+        if (x < _grid.Width && x > 0)
         {
-            var below = grid[row, x];
-            var above = grid[row - 1, x];
+            var below = _grid[row, x];
+            var above = _grid[row - 1, x];
             // Only the lower cell has to carry BusLeft; the ids still have to match, so two
             // different branches lying next to each other stay apart.
             if (below.BusLeft && SameBus(below.BusLeftId, above.BusLeftId))
@@ -184,8 +181,8 @@ public sealed class LadderPower
         // Right bus - x: joins row-1's right bus to row's right bus.
         if (x > 0)
         {
-            var below = grid[row, x - 1];
-            var above = grid[row - 1, x - 1];
+            var below = _grid[row, x - 1];
+            var above = _grid[row - 1, x - 1];
             if (below.BusRight && above.BusRight && SameBus(below.BusRightId, above.BusRightId))
                 return true;
         }

@@ -752,7 +752,7 @@ WHERE cell_key IS NULL OR TRIM(cell_key) = '';
         // crashing the whole listing.
         var id = reader.GetInt32(reader.GetOrdinal("id"));
         // The fallback gives the same CELL-<id> form that the backfill writes.
-        var cellKey = ReadString(reader, "cell_key") ?? $"CELL-{reader.GetInt32(reader.GetOrdinal("id"))}";
+        var cellKey = ReadString(reader, "cell_key") ?? $"CELL-{id}";
         return new CellRecord(
             id,
             cellKey,

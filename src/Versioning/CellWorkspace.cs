@@ -869,8 +869,8 @@ public sealed class CellWorkspace : IDisposable
 
         // FindIndex returns -1 when nothing matches, and the check below treats that as no match.
         // A working rung with the same mnemonic is replaced wherever it now sits.
-        int? indexByMn = working.UserRungs.FindIndex(rung => FileProjections.RungMnemonic(rung) == snapMn);
-        if (indexByMn is { } matchIndex && matchIndex >= 0)
+        int matchIndex = working.UserRungs.FindIndex(rung => FileProjections.RungMnemonic(rung) == snapMn);
+        if (matchIndex >= 0)
         {
             working.UserRungs[matchIndex] = restored;
             return;
