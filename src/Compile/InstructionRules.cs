@@ -6,7 +6,7 @@ using LadderEditor.Core.Models;
 /// The operand-effects model: which operand kinds an instruction may take, and which bit or
 /// word it writes.
 ///
-/// `Operand.Relay` and `Operand.WordRelay` carry the word/bit distinction (`M301` vs `W301`).
+/// `Operand.Relay` and `Operand.WordRelay` carry the word/bit distinction (`#03010` vs `W#03010`).
 ///
 /// Writes into a word are modelled as sixteen bit relays written: the eight bits of its relay
 /// group and the eight bits of the group after it.
@@ -132,7 +132,7 @@ public static class InstructionRules
         // A word relay must name bit 0 of its group, same as a byte.
         return flags.HasFlag(Allow.RelayWord) && IoClass.IsValidRelay(operand.Value) && operand.Value % 10 == 0;
 
-      default: // Label and None are never acceptable operands
+      default: // no other operand kind is acceptable
         return false;
     }
   }

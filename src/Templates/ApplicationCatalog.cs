@@ -173,8 +173,8 @@ public static class ApplicationCatalog
     private static int VariantScore(string application)
     {
         var s = application.TrimEnd();
-        // "_1" is checked before the digit rule; without this it would score 11 and rank below
-        // "X2"... no, above "X2" at 12.
+        // "_1" is checked before the digit rule, which would otherwise score it 11 like any name
+        // ending in 1.
         if (s.EndsWith("_1", StringComparison.Ordinal))
             return 1;
         var last = s.Length == 0 ? '\0' : s[^1];

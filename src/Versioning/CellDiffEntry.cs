@@ -1,7 +1,7 @@
 namespace LadderEditor.Core.Versioning;
 
 /// <summary>
-/// CellDiffEntry: 版差分の共通表現。
+/// One difference between two versions of a cell file, in the same form for all three kinds.
 /// </summary>
 public sealed record CellDiffEntry(
     CellFileKind FileKind,

@@ -267,7 +267,7 @@ public sealed class CellWorkspace : IDisposable
 
     public IReadOnlyList<SnapshotRecord> Timeline(int cellId) => _store.ListSnapshots(cellId);
 
-    /// <summary>Save-Game History: snapshots with the same program content collapse to one display card.</summary>
+    /// <summary>History: snapshots with the same program content collapse to one display card.</summary>
     public IReadOnlyList<HistoryCard> ListHistoryCards(int cellId)
     {
         var byFingerprint = new Dictionary<string, List<SnapshotRecord>>(StringComparer.Ordinal);

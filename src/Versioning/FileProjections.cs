@@ -4,9 +4,9 @@ using LadderEditor.Core.Parsing;
 namespace LadderEditor.Core.Versioning;
 
 /// <summary>
-/// Fixed Level-2 projections and grammar-owned emission for the three v1
-/// application files. The inputs are already-loaded byte arrays; no folder
-/// discovery is introduced here.
+/// Projections of the three cell files into comparable rows, and the writing
+/// of those files from a program. The inputs are already-loaded byte arrays;
+/// no folder is read here.
 /// </summary>
 public static class FileProjections
 {
@@ -25,7 +25,7 @@ public static class FileProjections
     /// Complete logical mnemonic for one rung. This intentionally does not
     /// include generated PLC addresses, comments, or other item metadata.
     /// Multi-instruction rungs retain textual order so block/branch changes
-    /// participate in Level-2 file comparison.
+    /// participate in file comparison.
     /// </summary>
     public static string RungMnemonic(Rung rung) => string.Join("\n", rung.Instructions.Select(i => i.ToMnemonic()));
 

@@ -1,6 +1,6 @@
 namespace LadderEditor.Core.Versioning;
 
 /// <summary>
-/// ON/IONAME スロットの射影 (Section, Slot, Addr, Name)。
+/// One IONAME.DAT slot as stored for comparison (Section, Slot, Addr, Name).
 /// </summary>
 public sealed record IonameSlotProjection(string Section, int Slot, string Addr, string Name);
