@@ -27,9 +27,9 @@ public sealed class CioRelayCatalog : IDisposable
         if (!string.IsNullOrWhiteSpace(dataDirectory))
             return Path.Combine(dataDirectory, FileName);
 
-        string next = Path.Combine(AppContext.BaseDirectory, "data", FileName);
-        if (File.Exists(next))
-            return next;
+        string shipped = Path.Combine(AppContext.BaseDirectory, "data", FileName);
+        if (File.Exists(shipped))
+            return shipped;
 
         string? walk = AppContext.BaseDirectory;
         // Walks up at most eight directories from the base directory, which covers running from a
@@ -194,10 +194,10 @@ public sealed class CioRelayCatalog : IDisposable
     {
         var topics = new List<HelpTopic>();
 
-        using var cmd = _connection.CreateCommand();
-        cmd.CommandText = "SELECT id, help_id, title, summary FROM application ORDER BY sort";
+        using var command = _connection.CreateCommand();
+        command.CommandText = "SELECT id, help_id, title, summary FROM application ORDER BY sort";
 
-        using var reader = cmd.ExecuteReader();
+        using var reader = command.ExecuteReader();
         // All application rows are read before any topic is built, since BuildTopic runs further
         // commands on the same connection while this reader would otherwise still be open.
         var rows = new List<(string Id, string HelpId, string Title, string Summary)>();
