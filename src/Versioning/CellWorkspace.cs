@@ -60,6 +60,7 @@ public sealed class CellWorkspace : IDisposable
 
         string legacyDb = CellPaths.DatabasePath(legacy);
         string documentsDb = CellPaths.DatabasePath(documents);
+        string[] sidecarSuffixes = ["-wal", "-shm"];
         // Migrates only when the legacy database exists and the Documents one does not, so an
         // existing Documents store is never overwritten.
         if (!File.Exists(legacyDb) || File.Exists(documentsDb)) return;
@@ -72,7 +73,7 @@ public sealed class CellWorkspace : IDisposable
             // partway, the Documents database does not exist yet: sidecars already moved go back,
             // OpenDefault opens the legacy store, and the check above lets the migration run again
             // on the next start.
-            foreach (string suffix in new[] { "-wal", "-shm" })
+            foreach (string suffix in sidecarSuffixes)
             {
                 string src = legacyDb + suffix;
                 if (File.Exists(src))
@@ -90,7 +91,7 @@ public sealed class CellWorkspace : IDisposable
         }
         catch
         {
-            foreach (string suffix in new[] { "-wal", "-shm" })
+            foreach (string suffix in sidecarSuffixes)
                 if (File.Exists(legacyDb) && File.Exists(documentsDb + suffix) && !File.Exists(legacyDb + suffix))
                     try { File.Move(documentsDb + suffix, legacyDb + suffix); } catch { }
         }
