@@ -541,7 +541,8 @@ public sealed class CellWorkspace : IDisposable
     {
         CellRecord cell = RequireCell(cellId);
         SnapshotRecord source = RequireSnapshot(cellId, snapshotId);
-        SnapshotFileRecord record = _store.ListSnapshotFiles(snapshotId).FirstOrDefault(f => f.Kind == kind)
+        IReadOnlyList<SnapshotFileRecord> sourceFiles = _store.ListSnapshotFiles(snapshotId);
+        SnapshotFileRecord record = sourceFiles.FirstOrDefault(f => f.Kind == kind)
                                     ?? throw new InvalidOperationException("That snapshot does not contain " + kind + ".");
 
         // Working content is snapshotted before it is overwritten, so the pre-restore state can
@@ -550,7 +551,7 @@ public sealed class CellWorkspace : IDisposable
         // result then names the snapshot restored from.
         IReadOnlyList<WorkingFileBytes> working = ReadWorkingFiles(cellId);
         SnapshotWriteResult pre = working.Count == 0
-            ? new SnapshotWriteResult(source, _store.ListSnapshotFiles(snapshotId))
+            ? new SnapshotWriteResult(source, sourceFiles)
             : SnapshotWorking(cellId, "pre_restore",
             "Before restore " + DisplayRestoreKind(kind) + " from snapshot " + snapshotId,
             "restore://" + snapshotId + "/" + CellFileKinds.Token(kind), cell.LastSaveId, receivedOnly: true, working);
